@@ -1,0 +1,8 @@
+namespace DALHelper.Enums
+{
+    public enum SQLTextType
+    {
+        Query,
+        Stored_Proc
+    }
+}
