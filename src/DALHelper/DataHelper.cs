@@ -67,7 +67,7 @@ namespace DALHelper
             {
                 foreach (var param in parameterCollection)
                 {
-                    Command.Parameters.Add(param);
+                    Command.Parameters.Add(((ICloneable)param).Clone());
                 }
             }
             SqlCommand s = Command;
