@@ -1,5 +1,5 @@
 // A stand-in for SQL Server, for DALHelper's tests and example: enough of SQL Server's wire protocol (TDS 7.4)
-// for System.Data.SqlClient, with the SQL run by one in-memory SQLite database. README.md says what it leaves out.
+// for System.Data.SqlClient, with the SQL run by one in-memory SQLite database; README.md says what it leaves out.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -97,6 +97,7 @@ public static class SqlServer
     {
         try
         {
+            // ALL_HEADERS, then the batch's text, or the RPC's name (or 0xFFFF and a proc id) and its flags.
             r.ReadBytes(r.ReadInt32() - 4);
             int length = rpc ? r.ReadUInt16() : (int)(r.BaseStream.Length - r.BaseStream.Position) / 2;
             string sql = length == 0xFFFF ? null : new string(r.ReadChars(length)), name = rpc ? sql : null;

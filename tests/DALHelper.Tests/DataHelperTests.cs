@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DALHelper.Tests
 {
-    /// <summary>A test a DataHelper job, through the SQL Server stand-in on a free port.</summary>
+    /// <summary>A test for each DataHelper job, through the SQL Server stand-in on a free port.</summary>
     public class DataHelperTests
     {
         private static readonly string ConnectionString = "Data Source=127.0.0.1," + SqlServer.Listen(0) + ";User ID=sa;Password=x";
@@ -21,7 +21,7 @@ namespace DALHelper.Tests
         [Fact]
         public void ExecSQLRunsAProcedureWithParameters()
         {
-            helper.ExecSQL("CREATE TABLE Pets (Name TEXT, Age INT, Chip INT, Weight REAL, Shots INT)", null, SQLTextType.Query);
+            helper.ExecSQL("CREATE TABLE Pets (Name, Age, Chip, Weight, Shots)", null, SQLTextType.Query);
             helper.ExecSQL("CREATE PROC AddPet @Name NVARCHAR(9), @Age INT, @Chip BIGINT, @Weight FLOAT, @Shots BIT AS INSERT INTO Pets VALUES (@Name, @Age, @Chip, @Weight, @Shots)", null, SQLTextType.Query);
             var parameters = Parameters("@Name", "Rex");
             parameters.AddWithValue("@Age", 3);
@@ -42,7 +42,7 @@ namespace DALHelper.Tests
         [Fact]
         public void GetDataTableReturnsTheProceduresRows()
         {
-            helper.ExecSQL("CREATE TABLE Owners (Name TEXT, City TEXT); INSERT INTO Owners VALUES ('Ann', 'Oslo'), ('Bob', NULL)", null, SQLTextType.Query);
+            helper.ExecSQL("CREATE TABLE Owners (Name, City); INSERT INTO Owners VALUES ('Ann', 'Oslo'), ('Bob', NULL)", null, SQLTextType.Query);
             helper.ExecSQL("CREATE PROCEDURE FindOwner @Name NVARCHAR(9) AS SELECT * FROM Owners WHERE Name = @Name", null, SQLTextType.Query);
             Assert.Equal(new object[] { "Bob", DBNull.Value }, helper.GetDataTable("FindOwner", Parameters("@Name", "Bob")).Rows[0].ItemArray);
         }
@@ -59,7 +59,7 @@ namespace DALHelper.Tests
         [Fact]
         public void GetDataSetReturnsEveryResultSet()
         {
-            var set = helper.GetDataSet("SELECT @Min; SELECT hex(zeroblob(@Min))", Parameters("@Min", 3000), SQLTextType.Query);
+            var set = helper.GetDataSet("SELECT @Size; SELECT hex(zeroblob(@Size))", Parameters("@Size", 3000), SQLTextType.Query);
             Assert.Equal(3000L, set.Tables[0].Rows[0][0]);
             Assert.Equal(6000, ((string)set.Tables[1].Rows[0][0]).Length);
         }
@@ -76,7 +76,7 @@ namespace DALHelper.Tests
         public void ErrorsComeBackAsSqlException()
         {
             Assert.Equal("Could not find stored procedure 'Missing'.", Assert.Throws<SqlException>(() => helper.ExecSQL("Missing")).Message);
-            Assert.Contains("no such column: Nope", Assert.Throws<SqlException>(() => helper.GetDataTable("SELECT Nope", Parameters("@A", 1), SQLTextType.Query)).Message);
+            Assert.Contains("no such column: Nope", Assert.Throws<SqlException>(() => helper.GetDataTable("SELECT Nope", null, SQLTextType.Query)).Message);
         }
     }
 }
