@@ -83,6 +83,7 @@ namespace DALHelper
             Contract.Requires(ConnectionString != null);
             Contract.Requires(ConnectionString.Length > 0);
 
+            Connection?.Dispose();
             Connection = new SqlConnection(ConnectionString);
             Connection.Open();
 

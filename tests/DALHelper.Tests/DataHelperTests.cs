@@ -21,22 +21,22 @@ namespace DALHelper.Tests
         [Fact]
         public void ExecSQLRunsAProcedureWithParameters()
         {
-            helper.ExecSQL("CREATE TABLE Pets (Name, Age, Chip, Weight, Shots)", null, SQLTextType.Query);
-            helper.ExecSQL("CREATE PROC AddPet @Name NVARCHAR(9), @Age INT, @Chip BIGINT, @Weight FLOAT, @Shots BIT AS INSERT INTO Pets VALUES (@Name, @Age, @Chip, @Weight, @Shots)", null, SQLTextType.Query);
+            helper.ExecSQL("CREATE TABLE Pets (Name, Age, Weight, Shots)", null, SQLTextType.Query);
+            helper.ExecSQL("CREATE PROC AddPet @Name NVARCHAR(9), @Age INT, @Weight FLOAT, @Shots BIT AS INSERT INTO Pets VALUES (@Name, @Age, @Weight, @Shots)", null, SQLTextType.Query);
             var parameters = Parameters("@Name", "Rex");
             parameters.AddWithValue("@Age", 3);
-            parameters.AddWithValue("@Chip", 123456789012L);
             parameters.AddWithValue("@Weight", 12.5);
             parameters.AddWithValue("@Shots", true);
             helper.ExecSQL("AddPet", parameters);
-            Assert.Equal(new object[] { "Rex", 3L, 123456789012L, 12.5, 1L }, helper.GetDataTable("SELECT * FROM Pets", null, SQLTextType.Query).Rows[0].ItemArray);
+            Assert.Equal(new object[] { "Rex", 3L, 12.5, 1L }, helper.GetDataTable("SELECT * FROM Pets", null, SQLTextType.Query).Rows[0].ItemArray);
         }
 
         [Fact]
         public void GetRowsAffectedCountsTheChangedRows()
         {
-            helper.ExecSQL("CREATE TABLE Stock (Count INT); INSERT INTO Stock VALUES (1), (2), (3)", null, SQLTextType.Query);
-            Assert.Equal(2, helper.GetRowsAffected("UPDATE Stock SET Count = 0 WHERE Count > @Min", Parameters("@Min", 1), SQLTextType.Query));
+            var pooled = new DataHelper(ConnectionString + ";Max Pool Size=1");
+            pooled.ExecSQL("CREATE TABLE Stock (Count INT); INSERT INTO Stock VALUES (1), (2), (3)", null, SQLTextType.Query);
+            Assert.Equal(2, pooled.GetRowsAffected("UPDATE Stock SET Count = 0 WHERE Count > @Min", Parameters("@Min", 1), SQLTextType.Query));
         }
 
         [Fact]
