@@ -14,13 +14,13 @@ namespace DALHelper
 
         public DataSet DataSet { get; private set; }
 
-        private static string _connectionString;
+        private string _connectionString;
 
 
         private SqlCommand Command { get; set; }
         private SqlConnection Connection { get; set; }
 
-        private static String ConnectionString
+        private String ConnectionString
         {
             get
             {

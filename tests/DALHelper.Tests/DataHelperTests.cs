@@ -50,6 +50,7 @@ namespace DALHelper.Tests
         [Fact]
         public void GetDataReaderReadsForward()
         {
+            new DataHelper("Data Source=127.0.0.1,1");
             var reader = helper.GetDataReader("SELECT @Word || 's'", Parameters("@Word", "cat"), SQLTextType.Query);
             Assert.True(reader.Read());
             Assert.Equal("cats", reader.GetString(0));
