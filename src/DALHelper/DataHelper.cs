@@ -131,9 +131,7 @@ namespace DALHelper
 
             Command = GetCommand(sql, parameterCollection, sqlTextType);
 
-            int retVal = Command.ExecuteNonQuery();
-
-            return retVal;           
+            return Command.ExecuteNonQuery();
         }
 
         /// <param name="sql">sql text.</param>
@@ -148,8 +146,7 @@ namespace DALHelper
             DataTable = new DataTable();
             DataTable.Load(Command.ExecuteReader());
 
-            var retVal = DataTable;
-            return retVal;
+            return DataTable;
         }
 
         /// <summary>
@@ -164,9 +161,7 @@ namespace DALHelper
             Contract.Requires(sql.Length > 0);
 
             Command = GetCommand(sql, parameterCollection, sqlTextType);
-            SqlDataReader retVal = Command.ExecuteReader();          
-
-            return retVal;
+            return Command.ExecuteReader();
            
         }
 
@@ -184,8 +179,7 @@ namespace DALHelper
             DataSet = new DataSet();
             adapter.Fill(DataSet);
 
-            var retVal = DataSet;
-            return retVal;
+            return DataSet;
         }  
 
         #region IDisposable Members
