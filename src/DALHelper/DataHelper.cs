@@ -27,11 +27,10 @@ namespace DALHelper
                 Contract.Requires(_connectionString != null);
                 Contract.Requires(_connectionString.Length > 0);
 
-                String s = _connectionString;
                 Contract.Ensures(Contract.Result<string>() != null);
                 Contract.Ensures(Contract.Result<string>().Length > 0);
 
-                return s;
+                return _connectionString;
             }
             set
             {
@@ -70,11 +69,10 @@ namespace DALHelper
                     Command.Parameters.Add(((ICloneable)param).Clone());
                 }
             }
-            SqlCommand s = Command;
             Contract.Ensures(Contract.Result<SqlCommand>() != null);
             Contract.Ensures(Contract.Result<SqlCommand>() == this.Command);
 
-            return s;
+            return Command;
         }
 
 
@@ -87,10 +85,9 @@ namespace DALHelper
             Connection = new SqlConnection(ConnectionString);
             Connection.Open();
 
-            SqlConnection s = Connection;
             Contract.Ensures(Contract.Result<SqlConnection>() != null);
 
-            return s;
+            return Connection;
         }
 
         /// <param name="connectionString">the connectionString to be used.</param>
